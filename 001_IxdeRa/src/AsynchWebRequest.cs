@@ -33,8 +33,8 @@ namespace IxdeRa
         private const int DefaultTimeout						= 60*1000;			// 60 seconds timeout
 
         /// <summary>
-        /// Registered with executeOnlyOnce true, so this runs once: timedOut is true only when the
-        /// response wait handle stays unsignaled for DefaultTimeout, 60000 ms.
+        /// Registered with executeOnlyOnce true, so this runs once per wait: timedOut is true only
+        /// when the response or a read's wait handle stays unsignaled for DefaultTimeout, 60000 ms.
         /// </summary>
         private static void TimeoutCallback( object state, bool timedOut )
         {
@@ -172,7 +172,8 @@ namespace IxdeRa
 
                 // Reads at most BUFFER_SIZE bytes; this must not exceed the buffer length set in
                 // CurrentRequestState, which is also 1024.
-                responseStream.BeginRead(requestState.workReadBuffer, 0, BUFFER_SIZE, new AsyncCallback(asynchCallBack), requestState);
+                System.IAsyncResult readHandle = responseStream.BeginRead(requestState.workReadBuffer, 0, BUFFER_SIZE, new AsyncCallback(asynchCallBack), requestState);
+                ThreadPool.RegisterWaitForSingleObject(readHandle.AsyncWaitHandle, new WaitOrTimerCallback(TimeoutCallback), request, DefaultTimeout, true);
 
             }
 
@@ -214,7 +215,8 @@ namespace IxdeRa
 
                     // Fire off the next read from the response stream
 
-                    responseStream.BeginRead(requestState.workReadBuffer, 0, BUFFER_SIZE, new AsyncCallback(asynchCallBack), requestState);
+                    System.IAsyncResult readHandle = responseStream.BeginRead(requestState.workReadBuffer, 0, BUFFER_SIZE, new AsyncCallback(asynchCallBack), requestState);
+                    ThreadPool.RegisterWaitForSingleObject(readHandle.AsyncWaitHandle, new WaitOrTimerCallback(TimeoutCallback), requestState.request, DefaultTimeout, true);
                     // Returning here skips the completion signal, so the waiting constructor stays
                     // blocked until the final zero-length read.
                     return;

@@ -102,8 +102,8 @@ namespace IxdeRa
                                                                true);
                         // Has no limit of its own. If no response arrives within 60000 ms, the
                         // timer aborts the request, EndGetResponse then throws in RespCallback,
-                        // and that callback sets the event. The timer watches only the response
-                        // handle, so it stops watching once headers arrive.
+                        // and that callback sets the event. Each read of the body is watched the
+                        // same way, so a body that stalls for 60000 ms is aborted too.
                         allDone.WaitOne();
                         if (ShouldLog)
                         {
@@ -155,7 +155,8 @@ namespace IxdeRa
                 Stream responseStream               = requestState.response.GetResponseStream();
                 requestState.streamResponse         = responseStream;
                 // Begin reading the contents of the HTML page.
-                responseStream.BeginRead(requestState.BufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallBack), requestState);
+                IAsyncResult readResult = responseStream.BeginRead(requestState.BufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallBack), requestState);
+                ThreadPool.RegisterWaitForSingleObject(readResult.AsyncWaitHandle, new WaitOrTimerCallback(TimeoutCallback), httpWebRequest, DefaultTimeout, true);
             }
             catch (Exception e)
             {
@@ -181,7 +182,8 @@ namespace IxdeRa
                     // The body is collected but never returned; requesting it is what makes the
                     // server render the page. ASCII decoding turns bytes above 127 into '?'.
                     requestState.requestData.Append(Encoding.ASCII.GetString(requestState.BufferRead, 0, read));
-                    responseStream.BeginRead (requestState.BufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallBack), requestState);
+                    IAsyncResult readResult = responseStream.BeginRead (requestState.BufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallBack), requestState);
+                    ThreadPool.RegisterWaitForSingleObject(readResult.AsyncWaitHandle, new WaitOrTimerCallback(TimeoutCallback), requestState.request, DefaultTimeout, true);
                     return;
                 }
                 else

@@ -27,6 +27,8 @@ namespace IxdeRa.Tests
 				Assert.True(Task.Run(() => request(PageServer.Root + "/missing.aspx")).Wait(10000));
 				Assert.True(Task.Run(() => request("http://127.0.0.1:1/Default.aspx")).Wait(10000));
 				Assert.True(Task.Run(() => request(null)).Wait(10000));
+				// Aborted once no byte has come for 60 s.
+				Assert.True(Task.Run(() => request(PageServer.Root + "/stalled.aspx")).Wait(70000));
 			}
 		}
 

@@ -12,7 +12,8 @@ namespace IxdeRa.Tests
 {
 	/// <summary>
 	/// Web server on 127.0.0.1 standing in for IIS. Records each requested path; "missing" pages
-	/// answer 404; "long" pages send 3000 bytes in two writes with a pause between them.
+	/// answer 404; "long" pages send 3000 bytes in two writes with a pause between them;
+	/// "stalled" pages send their headers and one of their two bytes, then nothing.
 	/// </summary>
 	sealed class PageServer : IDisposable
 	{
@@ -57,6 +58,13 @@ namespace IxdeRa.Tests
 			if (path.Contains("missing"))
 			{
 				response.StatusCode = 404;
+			}
+			else if (path.Contains("stalled"))
+			{
+				response.ContentLength64 = 2;
+				response.OutputStream.Write(new byte[] { (byte)'x' }, 0, 1);
+				response.OutputStream.Flush();
+				return;
 			}
 			else if (path.Contains("long"))
 			{
