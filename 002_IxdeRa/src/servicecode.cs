@@ -306,8 +306,8 @@ namespace IxdeRa
 				{
 					// PrimaryPhysicalPath always ends in a backslash, giving for example
 					// c:\Inetpub\wwwroot\HumanityPortal\Default.aspx. The portal is refreshed only
-					// if that file exists on disk.
-					System.IO.FileInfo ActiveFile = new System.IO.FileInfo(PrimaryPhysicalPath + WebPagePrimary);
+					// if that file exists on disk; with the primary page "none", the secondary one's.
+					System.IO.FileInfo ActiveFile = new System.IO.FileInfo(PrimaryPhysicalPath + ((WebPagePrimary.ToLower().Trim() != "none") ? WebPagePrimary : WebPageSecondary));
 					if (ActiveFile.Exists)
 					{
 						// It is a HUMANITY web, so process it.
@@ -556,9 +556,8 @@ namespace IxdeRa
 				}
 
 				string PauseInMsAsString		= ConfigurationSettings.AppSettings["KeepAlivePauseMs"];
-				// int.Parse throws when the key is missing or not numeric. The catch then leaves
-				// MaximumRefreshedWebs and the logging flag at their previous values.
-				PauseInMilliseconds				= int.Parse(PauseInMsAsString);
+				// A missing or non-numeric value gives 0, no pause.
+				int.TryParse(PauseInMsAsString, out PauseInMilliseconds);
 				// Values outside 1000 to 10000 mean no pause. For example, 500 becomes 0, while
 				// 2000 is kept.
 				if ((PauseInMilliseconds < 1000) || (PauseInMilliseconds > 10000))
@@ -571,10 +570,9 @@ namespace IxdeRa
 				}
 
 				string MaxRefreshedWebsAsString		= ConfigurationSettings.AppSettings["MaximumRefreshedWebs"];
-				iMaximumRefreshedWebs				= int.Parse(MaxRefreshedWebsAsString);
-				// Values outside 0 to 100 fall back to 25. A value of 0 turns off the numbered
-				// portals.
-				if ((iMaximumRefreshedWebs < 0) || (iMaximumRefreshedWebs > 100))
+				// Missing or non-numeric values and values outside 0 to 100 fall back to 25. A value
+				// of 0 turns off the numbered portals.
+				if (!int.TryParse(MaxRefreshedWebsAsString, out iMaximumRefreshedWebs) || (iMaximumRefreshedWebs < 0) || (iMaximumRefreshedWebs > 100))
 				{
 					iMaximumRefreshedWebs			= 25;
 				}

@@ -82,16 +82,32 @@ namespace IxdeRa.Tests
 		public void TimerIntervalIsMinutesFromOneTo99ElseFour()
 		{
 			Assert.Equal(60000, service.TimerInterval());
+			WithSettings("<add key=\"KeepAliveInterval\" value=\"100\" />", other => Assert.Equal(240000, other.TimerInterval()));
+		}
 
-			// appSettings are read once per process here, so another value needs its own domain.
+		[Fact]
+		public void PrimaryNoneRefreshesMainSecondaryAndMissingPauseKeepsLaterSettings()
+		{
+			WithSettings("<add key=\"KeepAliveURL\" value=\"" + PageServer.Root + "/main\" /><add key=\"KeepAlivePhysicalRoot\" value=\"./site/main\" />"
+				+ "<add key=\"KeepAliveWebPagePrimary\" value=\"none\" /><add key=\"KeepAliveWebPageSecondary\" value=\"Default.aspx\" />"
+				+ "<add key=\"MaximumRefreshedWebs\" value=\"0\" /><add key=\"KeepAliveURL1\" value=\"" + PageServer.Root + "/one\" />"
+				+ "<add key=\"KeepAlivePhysicalRoot1\" value=\"./site/one\" /><add key=\"KeepAliveWebPagePrimary1\" value=\"Home.aspx\" />",
+				other => { other.Configure(); other.Cycle(); });
+			Assert.Equal(new[] { "/main/Default.aspx" }, server.Requested());
+		}
+
+		/// <summary>
+		/// appSettings are read once per process here, so other values need their own domain.
+		/// </summary>
+		static void WithSettings(string appSettings, Action<TestRefresher> test)
+		{
 			string config = Path.GetTempFileName();
-			File.WriteAllText(config, "<configuration><appSettings><add key=\"KeepAliveInterval\" value=\"100\" /></appSettings></configuration>");
+			File.WriteAllText(config, "<configuration><appSettings>" + appSettings + "</appSettings></configuration>");
 			AppDomainSetup setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
-			AppDomain domain = AppDomain.CreateDomain("Interval100", null, setup);
+			AppDomain domain = AppDomain.CreateDomain("Settings", null, setup);
 			try
 			{
-				TestRefresher other = (TestRefresher)domain.CreateInstanceAndUnwrap(typeof(TestRefresher).Assembly.FullName, typeof(TestRefresher).FullName);
-				Assert.Equal(240000, other.TimerInterval());
+				test((TestRefresher)domain.CreateInstanceAndUnwrap(typeof(TestRefresher).Assembly.FullName, typeof(TestRefresher).FullName));
 			}
 			finally
 			{
