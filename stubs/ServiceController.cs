@@ -18,5 +18,13 @@ namespace System.ServiceProcess
 		public void Start()
 		{
 		}
+
+		public void Refresh()
+		{
+		}
+
+		public void Close()
+		{
+		}
 	}
 }

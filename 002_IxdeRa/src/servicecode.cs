@@ -140,8 +140,10 @@ namespace IxdeRa
 						while (ServiceControlMechanism.Status != ServiceControllerStatus.Running)
 						{
 							Thread.Sleep(0);
+							ServiceControlMechanism.Refresh();
 						}
 					}
+					ServiceControlMechanism.Close();
 					EventLog.WriteEntry ("*WebRefresher", "Continue Processing event. The Service is running. Reading configuration files now.");
 
 					// NOW, we can read the configuration...
