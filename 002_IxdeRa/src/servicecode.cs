@@ -803,15 +803,15 @@ namespace IxdeRa
 		}
 		/// <summary>
 		/// base.Install runs first so the service's registry key exists before Description is
-		/// written to it. Exceptions are printed, not rethrown, so a registry failure does not undo
-		/// the install.
+		/// written to it; its failure reaches the caller. Registry exceptions are printed, not
+		/// rethrown, so a registry failure does not undo the install.
 		/// </summary>
 		public override void Install(System.Collections.IDictionary stateServer)
 		{
+			// Call the base version
+			base.Install(stateServer); 
 			try
 			{
-				// Call the base version
-				base.Install(stateServer); 
 		
 				// Open the HKLM\SYSTEM\CurrentControlSet\Services key of this service
 				Microsoft.Win32.RegistryKey system		= Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"System");
