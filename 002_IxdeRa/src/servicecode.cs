@@ -328,7 +328,8 @@ namespace IxdeRa
 				}
 
 				// Errors here are swallowed, including KeepAliveWebs not having been built yet.
-				// This ends the loop but still lets TasksPending be cleared below.
+				// This ends the loop but still lets TasksPending be cleared below. The loop walks a
+				// copy, so OnContinue rebuilding the list mid-cycle does not end it.
 				try
 				{
 					if (KeepAliveWebs.Count > 0)
@@ -338,7 +339,7 @@ namespace IxdeRa
 						{
 							EventLog.WriteEntry ("WebRefresher","KeepAliveWebs - Found this number of webs: " + KeepAliveWebs.Count.ToString() + " to process...");
 						}
-						foreach (KeepAliveWeb ctrl in KeepAliveWebs)
+						foreach (KeepAliveWeb ctrl in KeepAliveWebs.ToArray())
 						{
 							if (KeepAliveLogActivity)
 							{
