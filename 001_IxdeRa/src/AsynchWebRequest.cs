@@ -180,6 +180,13 @@ namespace IxdeRa
             catch (Exception e)
             {
 				EventLog.WriteEntry ("SytaTo", "AsynchWebRequest.asynchResponseCallback: Error in the Response CallBack " + e.Message);
+                // A non-success status carries a response of its own, which holds the connection
+                // until closed.
+                WebException webError = e as WebException;
+                if ((webError != null) && (webError.Response != null))
+                {
+                    webError.Response.Close();
+                }
                 // Without this set the constructor would block indefinitely when the response
                 // could not be obtained.
                 threadCompletionEvent.Set();

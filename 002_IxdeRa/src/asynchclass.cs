@@ -161,6 +161,11 @@ namespace IxdeRa
             catch (Exception e)
             {
                 EventLog.WriteEntry ("WebRefresher", "AsynchWebRequest.RespCallBack: Error in the Response CallBack " + e.Message);
+                WebException webError = e as WebException;
+                if ((webError != null) && (webError.Response != null))
+                {
+                    webError.Response.Close();
+                }
                 allDone.Set();
             }
         }
