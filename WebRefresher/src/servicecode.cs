@@ -614,33 +614,33 @@ namespace IxdeRa
 		/// </summary>
 		private int SetTimerInterval()
 		{
-			string SecondsAsString;
-			int Min;
+			string MinutesAsString;
+			int Minutes;
 
 			try
 			{
-				SecondsAsString = ConfigurationSettings.AppSettings["KeepAliveInterval"];
+				MinutesAsString = ConfigurationSettings.AppSettings["KeepAliveInterval"];
 			}
 			catch
 			{
 				// AppSettings access can throw when the configuration file cannot be read.
-				SecondsAsString = "4";
+				MinutesAsString = "4";
 			}
 				
-			if (!int.TryParse(SecondsAsString, out Min))
+			if (!int.TryParse(MinutesAsString, out Minutes))
 			{
-				Min = 4;
+				Minutes = 4;
 			}
 
-			if ((Min < 1) || (Min > 99))
+			if ((Minutes < 1) || (Minutes > 99))
 			{
-				Min = 4;
+				Minutes = 4;
 			}
-			int TimerIntervalInMilliseconds = Min * 60000;
+			int TimerIntervalInMilliseconds = Minutes * 60000;
 
 			if (KeepAliveLogActivity)
 			{
-				EventLog.WriteEntry ("WebRefresher","Service Timer Interval has been set to:" + Min.ToString() + " minutes.");
+				EventLog.WriteEntry ("WebRefresher","Service Timer Interval has been set to:" + Minutes.ToString() + " minutes.");
 			}
 			return TimerIntervalInMilliseconds;
 		}
