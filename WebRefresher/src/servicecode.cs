@@ -807,10 +807,10 @@ namespace IxdeRa
 		/// written to it; its failure reaches the caller. Registry exceptions are printed, not
 		/// rethrown, so a registry failure does not undo the install.
 		/// </summary>
-		public override void Install(System.Collections.IDictionary stateServer)
+		public override void Install(System.Collections.IDictionary stateSaver)
 		{
 			// Call the base version
-			base.Install(stateServer); 
+			base.Install(stateSaver); 
 			try
 			{
 		
@@ -836,7 +836,7 @@ namespace IxdeRa
 		/// The Parameters key is removed before base.Uninstall deletes the service. The finally
 		/// block runs base.Uninstall even when removing the key fails.
 		/// </summary>
-		public override void Uninstall(System.Collections.IDictionary stateServer)
+		public override void Uninstall(System.Collections.IDictionary stateSaver)
 		{
 			try
 			{
@@ -856,7 +856,7 @@ namespace IxdeRa
 			finally
 			{
 				// Call the base version, which will uninstall everything else
-				base.Uninstall(stateServer); 
+				base.Uninstall(stateSaver); 
 			}
 		}
 		#region -=Managed Code Generated=-
