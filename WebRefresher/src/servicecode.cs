@@ -339,15 +339,15 @@ namespace IxdeRa
 						{
 							EventLog.WriteEntry ("WebRefresher","KeepAliveWebs - Found this number of webs: " + KeepAliveWebs.Count.ToString() + " to process...");
 						}
-						foreach (KeepAliveWeb ctrl in KeepAliveWebs.ToArray())
+						foreach (KeepAliveWeb Web in KeepAliveWebs.ToArray())
 						{
 							if (KeepAliveLogActivity)
 							{
-								EventLog.WriteEntry ("* * *","KeepAliveWebs - Found this web: " + ctrl.KeepAliveWebURL + " to process...");
+								EventLog.WriteEntry ("* * *","KeepAliveWebs - Found this web: " + Web.KeepAliveWebURL + " to process...");
 							}
-							KeepAliveURL			= ctrl.KeepAliveWebURL;
-							KeepAlivePhysicalPath	= ctrl.KeepAliveWebPhysicalRoot;
-							DoWebRefresherServiceTasks(ctrl.KeepAliveWebURL, ctrl.KeepAliveWebPagePrimary, ctrl.KeepAliveWebPageSecondary);
+							KeepAliveURL			= Web.KeepAliveWebURL;
+							KeepAlivePhysicalPath	= Web.KeepAliveWebPhysicalRoot;
+							DoWebRefresherServiceTasks(Web.KeepAliveWebURL, Web.KeepAliveWebPagePrimary, Web.KeepAliveWebPageSecondary);
 							Thread.Sleep(0);
 							if (PauseInMilliseconds > 0)
 							{
