@@ -88,7 +88,7 @@ namespace IxdeRa
                         {
                             rs.request = request;
                         }
-                        IAsyncResult r = (IAsyncResult) request.BeginGetResponse(new AsyncCallback(RespCallback), rs);
+                        IAsyncResult r = request.BeginGetResponse(new AsyncCallback(RespCallback), rs);
                         if (ShouldLog)
                         {
                             EventLog.WriteEntry ("WebRefresher", "AsynchWebRequest: Implementing a 1 minute timeout for this request for URL: " + URLToRequest);
